@@ -3,8 +3,6 @@ using ImgView.Core;
 
 namespace ImgView.Convert;
 
-internal enum ConvertFormat { Jpeg, Png, Bmp, Tiff, Gif }
-
 /// <summary>単一画像の変換。</summary>
 internal static class ImageConverter
 {
@@ -27,7 +25,7 @@ internal static class ImageConverter
             bool animatedOut = o.Format == ConvertFormat.Gif || o.Format == ConvertFormat.Tiff;
             var img = ImageLoader.Load(
                 () => new FileStream(input, FileMode.Open, FileAccess.Read, FileShare.Read),
-                onlyFirstFrame: !animatedOut);
+                firstFrameOnly: !animatedOut);
 
             int frameCount = animatedOut ? img.Frames.Length : 1;
             var frames = new System.Windows.Media.Imaging.BitmapSource[frameCount];

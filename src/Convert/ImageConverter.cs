@@ -3,7 +3,7 @@ using System.IO;
 namespace ImgView.Convert;
 
 /// <summary>Output format for the conversion tool.</summary>
-public enum ConvertFormat { Jpeg, Png, Bmp }
+public enum ConvertFormat { Jpeg, Png, Bmp, Tiff, Gif }
 
 /// <summary>User-chosen settings for a batch conversion run.</summary>
 internal sealed class ConvertOptions

@@ -99,7 +99,7 @@ internal static class ImageLoader
         if (frame.Metadata is BitmapMetadata md &&
             TryGet(() => md.GetQuery("System.Photo.Orientation")) is object o)
         {
-            try { orientation = Convert.ToInt32(o); } catch { /* keep default */ }
+            try { orientation = System.Convert.ToInt32(o); } catch { /* keep default */ }
         }
 
         // Example: orientation 5 rotates 90 degrees and then mirrors; orientation 2 only mirrors.
@@ -356,7 +356,7 @@ internal static class ImageLoader
         try
         {
             var v = m.GetQuery(query);
-            return v == null ? 0 : Convert.ToInt32(v);
+            return v == null ? 0 : System.Convert.ToInt32(v);
         }
         catch { return 0; }
     }
