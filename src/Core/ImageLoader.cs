@@ -169,15 +169,14 @@ internal static class ImageLoader
     /// </summary>
     private static LoadedImage? TryLoadGenericAnimated(BitmapDecoder decoder, string? codec)
     {
-        // The size check below compares raw frame sizes against the oriented first frame, so a 90
-        // or 270 degree rotation can make a non-square frame fail the match.
+        // Raw frame sizes are compared with the raw first frame, before any rotation.
         var first = ApplyOrientation(decoder.Frames[0]);
         var frames = new List<BitmapSource> { first };
         var delays = new List<int> { ReadFrameDelay(decoder.Frames[0]) };
         for (var i = 1; i < decoder.Frames.Count; i++)
         {
             var f = decoder.Frames[i];
-            if (f.PixelWidth != first.PixelWidth || f.PixelHeight != first.PixelHeight)
+            if (f.PixelWidth != decoder.Frames[0].PixelWidth || f.PixelHeight != decoder.Frames[0].PixelHeight)
                 continue;
             var b = ApplyOrientation(f);
             frames.Add(b);

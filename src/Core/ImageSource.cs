@@ -181,9 +181,13 @@ internal sealed class ArchiveImageSource : IImageSource
     {
         Title = archivePath;
         _archive = SharpCompress.Archives.ArchiveFactory.OpenArchive(archivePath);
-        _entries = _archive.Entries
-            .Where(e => !e.IsDirectory && e.Size > 0 && e.Key != null && SupportedFormats.IsImage(e.Key))
-            .ToList();
+        try
+        {
+            _entries = _archive.Entries
+                .Where(e => !e.IsDirectory && e.Size > 0 && e.Key != null && SupportedFormats.IsImage(e.Key))
+                .ToList();
+        }
+        catch { _archive.Dispose(); throw; }
         var s = AppSettings.Current;
         _entries.Sort((a, b) =>
         {
