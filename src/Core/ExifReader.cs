@@ -138,7 +138,7 @@ static class ExifReader
                 uint hi32 = (uint)(u >> 32);
                 if (hi32 == 0)
                     return false;
-                value = (double)(uint)u / (double)hi32;
+                value = (double)(uint)u / hi32;
                 return true;
             }
             // This is the signed variant, used for SRATIONAL values.
@@ -147,7 +147,7 @@ static class ExifReader
                 int hi32 = (int)(s >> 32);
                 if (hi32 == 0)
                     return false;
-                value = (double)(int)s / (double)hi32;
+                value = (double)(int)s / hi32;
                 return true;
             }
             case string text:

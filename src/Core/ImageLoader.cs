@@ -178,8 +178,7 @@ internal static class ImageLoader
             var f = decoder.Frames[i];
             if (f.PixelWidth != decoder.Frames[0].PixelWidth || f.PixelHeight != decoder.Frames[0].PixelHeight)
                 continue;
-            var b = ApplyOrientation(f);
-            frames.Add(b);
+            frames.Add(ApplyOrientation(f));
             delays.Add(ReadFrameDelay(f));
         }
         if (frames.Count < 2) return null;

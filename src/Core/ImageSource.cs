@@ -189,12 +189,7 @@ internal sealed class ArchiveImageSource : IImageSource
         }
         catch { _archive.Dispose(); throw; }
         var s = AppSettings.Current;
-        _entries.Sort((a, b) =>
-        {
-            var ka = KeyOf(a);
-            var kb = KeyOf(b);
-            return ImageSort.Compare(ka, kb, s.SortOrder, s.SortDescending);
-        });
+        _entries.Sort((a, b) => ImageSort.Compare(KeyOf(a), KeyOf(b), s.SortOrder, s.SortDescending));
         // Solid archives decompress sequentially, so every image entry is
         // extracted and cached in one pass up front.
         bool solid = false;
